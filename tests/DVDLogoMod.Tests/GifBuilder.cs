@@ -79,12 +79,9 @@ namespace DVDLogoMod.Tests
                     codeSize++;
             }
 
-            for (int i = 0; i < data.Count; i += 255)
-            {
-                var chunk = data.Skip(i).Take(255).ToArray();
-                bytes.Add((byte)chunk.Length);
-                bytes.AddRange(chunk);
-            }
+            // Test images are small, so their data fits in one sub-block.
+            bytes.Add((byte)data.Count);
+            bytes.AddRange(data);
             bytes.Add(0);
             return this;
         }
