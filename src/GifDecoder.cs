@@ -24,166 +24,176 @@ namespace DVDLogoMod
         {
             var frames = new List<GifFrame>();
 
-            using (var ms = new MemoryStream(bytes))
-            using (var br = new BinaryReader(ms))
+            try
             {
-                var sig = br.ReadBytes(6);
-                var sigStr = System.Text.Encoding.ASCII.GetString(sig);
-                if (sigStr != "GIF87a" && sigStr != "GIF89a")
-                    throw new InvalidDataException("Not a GIF file (no GIF87a/GIF89a signature).");
-
-                int lsdWidth = br.ReadUInt16();
-                int lsdHeight = br.ReadUInt16();
-                int maxTextureSize = SystemInfo.maxTextureSize;
-                if (lsdWidth > maxTextureSize || lsdHeight > maxTextureSize)
-                    throw new InvalidDataException(
-                        $"GIF logical screen {lsdWidth}x{lsdHeight} exceeds the maximum texture size {maxTextureSize}.");
-                byte packed = br.ReadByte();
-                // These two bytes are the background colour index and the pixel aspect ratio. They
-                // are read and ignored.
-                br.ReadByte();
-                br.ReadByte();
-
-                bool hasGct = (packed & 0x80) != 0;
-                // The size field is an exponent: a value of 0 gives 2 entries and a value of 7
-                // gives 256 entries, since the table holds 2 << n colours.
-                int gctSize = 2 << (packed & 0x07);
-
-                Color32[] gct = null;
-                if (hasGct)
-                    gct = ReadColorTable(br, gctSize);
-
-                // The canvas starts as transparent black because Color32 defaults to all zeros.
-                Color32[] canvas = new Color32[lsdWidth * lsdHeight];
-
-                Color32[] previousCanvas = null;
-                int pendingTransparentIndex = -1;
-                float pendingDelay = 0.1f;
-                int pendingDisposal = 0;
-
-                bool done = false;
-                while (!done)
+                using (var ms = new MemoryStream(bytes))
+                using (var br = new BinaryReader(ms))
                 {
-                    byte blockType = br.ReadByte();
+                    var sig = br.ReadBytes(6);
+                    var sigStr = System.Text.Encoding.ASCII.GetString(sig);
+                    if (sigStr != "GIF87a" && sigStr != "GIF89a")
+                        throw new InvalidDataException("Not a GIF file (no GIF87a/GIF89a signature).");
 
-                    switch (blockType)
+                    int lsdWidth = br.ReadUInt16();
+                    int lsdHeight = br.ReadUInt16();
+                    int maxTextureSize = SystemInfo.maxTextureSize;
+                    if (lsdWidth > maxTextureSize || lsdHeight > maxTextureSize)
+                        throw new InvalidDataException(
+                            $"GIF logical screen {lsdWidth}x{lsdHeight} exceeds the maximum texture size {maxTextureSize}.");
+                    byte packed = br.ReadByte();
+                    // These two bytes are the background colour index and the pixel aspect ratio. They
+                    // are read and ignored.
+                    br.ReadByte();
+                    br.ReadByte();
+
+                    bool hasGct = (packed & 0x80) != 0;
+                    // The size field is an exponent: a value of 0 gives 2 entries and a value of 7
+                    // gives 256 entries, since the table holds 2 << n colours.
+                    int gctSize = 2 << (packed & 0x07);
+
+                    Color32[] gct = null;
+                    if (hasGct)
+                        gct = ReadColorTable(br, gctSize);
+
+                    // The canvas starts as transparent black because Color32 defaults to all zeros.
+                    Color32[] canvas = new Color32[lsdWidth * lsdHeight];
+
+                    Color32[] previousCanvas = null;
+                    int pendingTransparentIndex = -1;
+                    float pendingDelay = 0.1f;
+                    int pendingDisposal = 0;
+
+                    bool done = false;
+                    while (!done)
                     {
-                        case 0x21: // extension
-                            byte extLabel = br.ReadByte();
-                            if (extLabel == 0xF9) // Graphics Control Extension
-                            {
-                                byte gceBlockSize = br.ReadByte();
-                                byte gcePacked = br.ReadByte();
-                                ushort gceDelay = br.ReadUInt16();
-                                byte gceTransparentIdx = br.ReadByte();
-                                br.ReadByte(); // block terminator (0x00)
+                        byte blockType = br.ReadByte();
 
-                                // The disposal method is stored in bits 2–4 of the packed byte.
-                                pendingDisposal = (gcePacked >> 2) & 0x07;
-                                bool hasTransparent = (gcePacked & 0x01) != 0;
-                                pendingTransparentIndex = hasTransparent ? (int)gceTransparentIdx : -1;
-                                // The delay is stored in hundredths of a second, so 5 becomes 0.05
-                                // s. A stored 0 falls back to 0.1 s.
-                                pendingDelay = gceDelay > 0 ? gceDelay / 100f : 0.1f;
-                            }
-                            else
-                            {
-                                SkipSubBlocks(br);
-                            }
-                            break;
+                        switch (blockType)
+                        {
+                            case 0x21: // extension
+                                byte extLabel = br.ReadByte();
+                                if (extLabel == 0xF9) // Graphics Control Extension
+                                {
+                                    byte gceBlockSize = br.ReadByte();
+                                    byte gcePacked = br.ReadByte();
+                                    ushort gceDelay = br.ReadUInt16();
+                                    byte gceTransparentIdx = br.ReadByte();
+                                    br.ReadByte(); // block terminator (0x00)
 
-                        case 0x2C: // image descriptor
-                            ushort left = br.ReadUInt16();
-                            ushort top = br.ReadUInt16();
-                            ushort frameWidth = br.ReadUInt16();
-                            ushort frameHeight = br.ReadUInt16();
-                            if (frameWidth > maxTextureSize || frameHeight > maxTextureSize)
-                                throw new InvalidDataException(
-                                    $"GIF frame {frameWidth}x{frameHeight} exceeds the maximum texture size {maxTextureSize}.");
-                            byte framePacked = br.ReadByte();
+                                    // The disposal method is stored in bits 2–4 of the packed byte.
+                                    pendingDisposal = (gcePacked >> 2) & 0x07;
+                                    bool hasTransparent = (gcePacked & 0x01) != 0;
+                                    pendingTransparentIndex = hasTransparent ? (int)gceTransparentIdx : -1;
+                                    // The delay is stored in hundredths of a second, so 5 becomes 0.05
+                                    // s. A stored 0 falls back to 0.1 s.
+                                    pendingDelay = gceDelay > 0 ? gceDelay / 100f : 0.1f;
+                                }
+                                else
+                                {
+                                    SkipSubBlocks(br);
+                                }
+                                break;
 
-                            bool hasLct = (framePacked & 0x80) != 0;
-                            bool interlaced = (framePacked & 0x40) != 0;
-                            int lctSize = 2 << (framePacked & 0x07);
+                            case 0x2C: // image descriptor
+                                ushort left = br.ReadUInt16();
+                                ushort top = br.ReadUInt16();
+                                ushort frameWidth = br.ReadUInt16();
+                                ushort frameHeight = br.ReadUInt16();
+                                if (frameWidth > maxTextureSize || frameHeight > maxTextureSize)
+                                    throw new InvalidDataException(
+                                        $"GIF frame {frameWidth}x{frameHeight} exceeds the maximum texture size {maxTextureSize}.");
+                                byte framePacked = br.ReadByte();
 
-                            Color32[] colorTable = gct;
-                            if (hasLct) colorTable = ReadColorTable(br, lctSize);
-                            if (colorTable == null)
-                                throw new InvalidDataException("GIFs have neither a global nor a local color table.");
+                                bool hasLct = (framePacked & 0x80) != 0;
+                                bool interlaced = (framePacked & 0x40) != 0;
+                                int lctSize = 2 << (framePacked & 0x07);
 
-                            byte minCodeSize = br.ReadByte();
-                            // This rejects minimum code sizes of 12 or more, so that the first
-                            // code width (min + 1) can never exceed the 12-bit dictionary limit.
-                            if (minCodeSize >= MaxLzwBits)
-                                throw new InvalidDataException($"Invalid LZW minimum code size {minCodeSize} in GIF.");
-                            byte[] compressed = ReadSubBlocksData(br);
+                                Color32[] colorTable = gct;
+                                if (hasLct) colorTable = ReadColorTable(br, lctSize);
+                                if (colorTable == null)
+                                    throw new InvalidDataException("GIFs have neither a global nor a local color table.");
 
-                            int[] indices = LzwDecode(compressed, minCodeSize, frameWidth * frameHeight);
-                            if (interlaced)
-                                indices = Deinterlace(indices, frameWidth, frameHeight);
+                                byte minCodeSize = br.ReadByte();
+                                // This rejects minimum code sizes of 12 or more, so that the first
+                                // code width (min + 1) can never exceed the 12-bit dictionary limit.
+                                if (minCodeSize >= MaxLzwBits)
+                                    throw new InvalidDataException($"Invalid LZW minimum code size {minCodeSize} in GIF.");
+                                byte[] compressed = ReadSubBlocksData(br);
 
-                            if (previousCanvas != null)
-                            {
-                                Array.Copy(previousCanvas, canvas, canvas.Length);
-                            }
-                            // This snapshot is taken before the frame is drawn. Disposal method 3
-                            // can then bring back the canvas as it was before this frame, and that
-                            // restore happens at the start of the next image.
-                            Color32[] snapshotForDispose3 = (Color32[])canvas.Clone();
+                                int[] indices = LzwDecode(compressed, minCodeSize, frameWidth * frameHeight);
+                                if (interlaced)
+                                    indices = Deinterlace(indices, frameWidth, frameHeight);
 
-                            CompositeFrame(canvas, lsdWidth, lsdHeight, indices, colorTable,
-                                           pendingTransparentIndex, left, top, frameWidth, frameHeight);
+                                if (previousCanvas != null)
+                                {
+                                    Array.Copy(previousCanvas, canvas, canvas.Length);
+                                }
+                                // This snapshot is taken before the frame is drawn. Disposal method 3
+                                // can then bring back the canvas as it was before this frame, and that
+                                // restore happens at the start of the next image.
+                                Color32[] snapshotForDispose3 = (Color32[])canvas.Clone();
 
-                            // Each texture covers the whole logical screen, not just the frame
-                            // rectangle.
-                            var texture = new Texture2D(lsdWidth, lsdHeight, TextureFormat.RGBA32, false);
-                            texture.filterMode = FilterMode.Point;
-                            texture.wrapMode = TextureWrapMode.Clamp;
-                            texture.SetPixels32(FlipVertical(canvas, lsdWidth, lsdHeight));
-                            // This builds no mipmaps and drops the CPU-side copy, so the pixels
-                            // cannot be read back afterwards.
-                            texture.Apply(false, true);
+                                CompositeFrame(canvas, lsdWidth, lsdHeight, indices, colorTable,
+                                               pendingTransparentIndex, left, top, frameWidth, frameHeight);
 
-                            frames.Add(new GifFrame { Texture = texture, DelaySeconds = pendingDelay });
+                                // Each texture covers the whole logical screen, not just the frame
+                                // rectangle.
+                                var texture = new Texture2D(lsdWidth, lsdHeight, TextureFormat.RGBA32, false);
+                                texture.filterMode = FilterMode.Point;
+                                texture.wrapMode = TextureWrapMode.Clamp;
+                                texture.SetPixels32(FlipVertical(canvas, lsdWidth, lsdHeight));
+                                // This builds no mipmaps and drops the CPU-side copy, so the pixels
+                                // cannot be read back afterwards.
+                                texture.Apply(false, true);
 
-                            switch (pendingDisposal)
-                            {
-                                case 2:
-                                    // Disposal method 2 clears the area to transparent black, not
-                                    // to the background colour index.
-                                    ClearRegion(canvas, lsdWidth, lsdHeight, left, top, frameWidth, frameHeight);
-                                    previousCanvas = null;
-                                    break;
-                                case 3:
-                                    previousCanvas = snapshotForDispose3;
-                                    break;
-                                default:
-                                    previousCanvas = null;
-                                    break;
-                            }
+                                frames.Add(new GifFrame { Texture = texture, DelaySeconds = pendingDelay });
 
-                            // The delay is deliberately kept, so a frame without its own Graphics
-                            // Control Extension reuses the last delay. Transparency and disposal
-                            // apply to one image only.
-                            pendingTransparentIndex = -1;
-                            pendingDisposal = 0;
-                            break;
+                                switch (pendingDisposal)
+                                {
+                                    case 2:
+                                        // Disposal method 2 clears the area to transparent black, not
+                                        // to the background colour index.
+                                        ClearRegion(canvas, lsdWidth, lsdHeight, left, top, frameWidth, frameHeight);
+                                        previousCanvas = null;
+                                        break;
+                                    case 3:
+                                        previousCanvas = snapshotForDispose3;
+                                        break;
+                                    default:
+                                        previousCanvas = null;
+                                        break;
+                                }
 
-                        case 0x3B: // trailer
-                            done = true;
-                            break;
+                                // The delay is deliberately kept, so a frame without its own Graphics
+                                // Control Extension reuses the last delay. Transparency and disposal
+                                // apply to one image only.
+                                pendingTransparentIndex = -1;
+                                pendingDisposal = 0;
+                                break;
 
-                        // An unknown block ends parsing, but the frames already decoded are kept.
-                        default:
-                            UnityEngine.Debug.LogWarning(
-                                $"[GifDecoder] Unexpected byte in a block 0x{blockType:X2} — Parsing stopped; frames decoded: {frames.Count}.");
-                            done = true;
-                            break;
+                            case 0x3B: // trailer
+                                done = true;
+                                break;
+
+                            // An unknown block ends parsing, but the frames already decoded are kept.
+                            default:
+                                UnityEngine.Debug.LogWarning(
+                                    $"[GifDecoder] Unexpected byte in a block 0x{blockType:X2} — Parsing stopped; frames decoded: {frames.Count}.");
+                                done = true;
+                                break;
+                        }
+
+                        // Parsing also ends at the end of the stream when no trailer byte is present.
+                        if (ms.Position >= ms.Length) done = true;
                     }
-
-                    // Parsing also ends at the end of the stream when no trailer byte is present.
-                    if (ms.Position >= ms.Length) done = true;
                 }
+            }
+            catch
+            {
+                // The textures already made belong to no caller yet, so they are destroyed here.
+                foreach (var frame in frames)
+                    UnityEngine.Object.Destroy(frame.Texture);
+                throw;
             }
 
             if (frames.Count == 0)

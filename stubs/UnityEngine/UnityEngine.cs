@@ -35,7 +35,15 @@ namespace UnityEngine
         }
     }
 
-    public class Texture2D
+    public class Object
+    {
+        // There is no native engine here, so there is nothing to release.
+        public static void Destroy(Object obj)
+        {
+        }
+    }
+
+    public class Texture2D : Object
     {
         // The pixels stay here in place of the GPU's copy, so they can always be read back.
         private Color32[] pixels;
