@@ -74,7 +74,7 @@ namespace DVDLogoMod
                                 byte extLabel = br.ReadByte();
                                 if (extLabel == 0xF9) // Graphics Control Extension
                                 {
-                                    byte gceBlockSize = br.ReadByte();
+                                    br.ReadByte(); // block size (4)
                                     byte gcePacked = br.ReadByte();
                                     ushort gceDelay = br.ReadUInt16();
                                     byte gceTransparentIdx = br.ReadByte();
@@ -83,7 +83,7 @@ namespace DVDLogoMod
                                     // The disposal method is stored in bits 2–4 of the packed byte.
                                     pendingDisposal = (gcePacked >> 2) & 0x07;
                                     bool hasTransparent = (gcePacked & 0x01) != 0;
-                                    pendingTransparentIndex = hasTransparent ? (int)gceTransparentIdx : -1;
+                                    pendingTransparentIndex = hasTransparent ? gceTransparentIdx : -1;
                                     // The delay is stored in hundredths of a second, so 5 becomes 0.05
                                     // s. A stored 0 falls back to 0.1 s.
                                     pendingDelay = gceDelay > 0 ? gceDelay / 100f : 0.1f;
