@@ -84,8 +84,8 @@ namespace DVDLogoMod
                                     pendingDisposal = (gcePacked >> 2) & 0x07;
                                     bool hasTransparent = (gcePacked & 0x01) != 0;
                                     pendingTransparentIndex = hasTransparent ? gceTransparentIdx : -1;
-                                    // The delay is stored in hundredths of a second, so 5 becomes 0.05
-                                    // s. A stored 0 falls back to 0.1 s.
+                                    // The delay is stored in hundredths of a second, so 5 becomes
+                                    // 0.05 s. A stored 0 falls back to 0.1 s.
                                     pendingDelay = gceDelay > 0 ? gceDelay / 100f : 0.1f;
                                 }
                                 else
@@ -314,8 +314,8 @@ namespace DVDLogoMod
                 }
                 else
                 {
-                    // Any other unknown code stops decoding. The pixels not yet filled keep index
-                    // 0.
+                    // Any other unknown code stops decoding. The pixels not yet filled keep
+                    // index 0.
                     break;
                 }
 
